@@ -215,11 +215,11 @@ internal static class CyrizaLauncher
             object pipeline = FindMethod(psT, "Create", 0).Invoke(null, null);
             psT.GetProperty("Runspace").SetValue(pipeline, rs, null);
             psT.GetMethod("AddScript", new[] { typeof(string) }).Invoke(pipeline, new object[] { script });
-                // Parameters apply to the script just added, so they must follow AddScript; they
-                // are switches that are only added when true.
-                MethodInfo addp = psT.GetMethod("AddParameter", new[] { typeof(string), typeof(object) });
-            if (auto) addp.Invoke(pipeline, new object[] { "Auto", (object)true });
-            if (salir) addp.Invoke(pipeline, new object[] { "Salir", (object)true });
+            // Parameters apply to the script just added, so they must follow AddScript; they
+            // are switches that are only added when true.
+            MethodInfo addp = psT.GetMethod("AddParameter", new[] { typeof(string), typeof(object) });
+            if (auto) addp.Invoke(pipeline, new object[] { "Auto", true });
+            if (salir) addp.Invoke(pipeline, new object[] { "Salir", true });
             try
             {
                 FindMethod(psT, "Invoke", 0).Invoke(pipeline, null);
