@@ -132,12 +132,12 @@ internal static class CyrizaLauncher
         //   n backslashes antes de una comilla -> 2n+1 backslashes + la comilla
         //   n backslashes al final              -> 2n
         var sb = new StringBuilder("\"");
-        int num = 0;
+        int backslashes = 0;
         foreach (char c in a)
         {
             if (c == '\\')
             {
-                num++;
+                backslashes++;
             }
             else
             {
@@ -145,20 +145,20 @@ internal static class CyrizaLauncher
                 {
                     // Backslashes before a quote are doubled and one more escapes the quote
                     // itself, e.g. a\"b becomes "a\\\"b".
-                    sb.Append('\\', num * 2 + 1);
+                    sb.Append('\\', backslashes * 2 + 1);
                 }
                 else
                 {
-                    sb.Append('\\', num);
+                    sb.Append('\\', backslashes);
                 }
 
-                num = 0;
+                backslashes = 0;
                 sb.Append(c);
             }
         }
         // Trailing backslashes are doubled so the closing quote is not read as escaped, e.g.
         // C:\dir\ becomes "C:\dir\\".
-        sb.Append('\\', num * 2);
+        sb.Append('\\', backslashes * 2);
         return sb.Append('"').ToString();
     }
 
@@ -228,11 +228,11 @@ internal static class CyrizaLauncher
             {
                 // "exit N" del .ps1 llega como ExitException (interna de S.M.A):
                 // no es un error.
-                Exception iner = tie.InnerException ?? tie;
+                Exception inner = tie.InnerException ?? tie;
                 // Rethrowing the inner exception, not the wrapper, lets Main log its real type and
                 // lets LineaScript find its ErrorRecord; any exception other than a script exit
                 // still propagates, and Close runs in the finally.
-                if (iner.GetType().Name != "ExitException") throw iner;
+                if (inner.GetType().Name != "ExitException") throw inner;
             }
         }
         finally
